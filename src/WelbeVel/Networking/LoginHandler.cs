@@ -11,8 +11,8 @@ namespace WelbeVel.Networking
         
         private void Start()
         {
-            // The callback clears mSigningIn and raises LoginSuccess only on success; failure is
-            // only logged.
+            // The callback clears mSigningIn and raises LoginSuccess on success, LoginFailed on
+            // failure.
             mAuthCallback = (bool success) => {
                 Debug.Log ("In Auth callback, success = "+success);
                 mSigningIn = false;
@@ -23,6 +23,7 @@ namespace WelbeVel.Networking
                 else
                 {
                     Debug.Log("Auth failed!!");
+                    NetworkEvents.LoginFailed();
                 }
             };
             // A silent attempt runs at startup; OnPlayClicked retries without silent so the

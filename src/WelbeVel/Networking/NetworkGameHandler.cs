@@ -50,6 +50,14 @@ namespace WelbeVel.Networking
         public void Awake()
         {
             Instance = this;
+            // Every peer registers the same [RPCMethod] methods in the same order, so that their ids match.
+            var self = typeof(RPCMethod).Assembly;
+            foreach (var type in AppDomain.CurrentDomain.GetAssemblies()
+                .Where(a => a == self || a.GetReferencedAssemblies().Any(n => n.Name == self.GetName().Name))
+                .SelectMany(a => a.GetTypes()).OrderBy(t => t.FullName, StringComparer.Ordinal))
+                foreach (var method in type.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).OrderBy(m => m.MetadataToken))
+                    if (method.IsDefined(typeof(RPCMethod), false))
+                        RegisterRPCMethod(type, method);
         }
 
 		/// Event sent by Unity Engine once this class has awaken.
@@ -101,7 +109,7 @@ namespace WelbeVel.Networking
         }
 
         /// <summary>
-        /// minEnemies is ignored; quick match always requests QuickGameOpponents to MaxOpponents.
+        /// Asks for minEnemies opponents at least, or QuickGameOpponents when it is left at -1.
         /// </summary>
         public void CreateQuickGame(int minEnemies = -1)
         {
@@ -109,7 +117,7 @@ namespace WelbeVel.Networking
 	        // a new match starts.
 	        CleanUp();
 	        gameState = GameState.SettingUp;
-            multiplayerClient.CreateQuickGame(QuickGameOpponents, MaxOpponents, GameVariant, Instance);
+            multiplayerClient.CreateQuickGame(minEnemies == -1 ? QuickGameOpponents : minEnemies, MaxOpponents, GameVariant, Instance);
         }
 
         /// <summary>
@@ -338,6 +346,7 @@ namespace WelbeVel.Networking
 
         private void InvokeRPC(string senderID,NetworkReader reader)
         {
+            reader.ReadByte();
             int rpcID = reader.ReadInt();
             var info = rpcList.Find(x=>x.ID==rpcID);
             if (info == null)

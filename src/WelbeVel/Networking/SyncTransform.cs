@@ -384,7 +384,7 @@ namespace WelbeVel.Networking
                 // gives 20 m/s.
                 var velocity = (targetSyncPosition - rigidBody.position)*interpolateMovement/sendInterval;
                 rigidBody.velocity = velocity;
-                var offset = targetSyncPosition*Time.fixedDeltaTime*0.1f;
+                var offset = targetSyncVelocity*Time.fixedDeltaTime*0.1f;
                 targetSyncPosition += offset;
             }
             if (interpolateRotation != 0) {
