@@ -1,0 +1,40 @@
+using System;
+using UnityEngine;
+using WelbeVel.Networking;
+using Xunit;
+
+public class SyncTransformTests
+{
+    [Fact]
+    public void RigidbodyCopyFollowsItsOwnerFarFromTheOrigin()
+    {
+        GooglePlayGames.PlayGamesPlatform.Instance.SignOut();
+        var handler = Scenes.Start(NetworkGameHandler.TransportType.GooglePlayServices);
+        handler.Authorize(false, ok => { });
+        handler.CreateQuickGame();
+        var (copy, _) = Scenes.Spawn<SyncTransform>("far", new NetworkEntity("owner", false), SyncType.Rigidbody3D);
+        // The owner moves at 2 m/s from x = 1000 and sends its state 20 times a second.
+        var writer = new NetworkWriter(32);
+        float start = Time.time, lastSend = -1, worst = 0;
+        while (Time.time < start + 3)
+        {
+            var owner = new Vector3(1000 + 2 * (Time.time - start), 0, 0);
+            if (Time.time - lastSend >= 0.0499f)
+            {
+                lastSend = Time.time;
+                writer.Reset();
+                writer.Write((byte)0);
+                writer.Write("far");
+                writer.Write(owner);
+                writer.Write(new Vector3());
+                writer.Write(new Vector3(2, 0, 0));
+                writer.Write(new Vector3());
+                handler.OnRealTimeMessageReceived(false, "owner", new NetworkReader(writer.ToArray()));
+            }
+            PlayerLoop.Step();
+            if (Time.time > start + 1) worst = Math.Max(worst, Math.Abs(copy.transform.position.x - owner.x));
+        }
+        Assert.True(worst < 0.3f, "the copy ran " + worst + " m off");
+        handler.CleanUp();
+    }
+}
