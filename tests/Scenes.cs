@@ -42,7 +42,7 @@ public class Peer : ITransportListener
 
     public void OnRoomConnected(bool success) { connected = success; }
     public void OnRealTimeMessageReceived(bool isReliable, string senderId, NetworkReader data) { received.Add((senderId, data)); }
-    public void OnPeersDisconnected(string[] participantIds) { connected = false; }
+    public void OnPeersDisconnected(string[] participantIds) { }
     public void OnRoomSetupProgress(float percent) { }
     public void OnLeftRoom() { }
     public void OnParticipantLeft(NetworkEntity participant) { }

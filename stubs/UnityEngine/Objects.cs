@@ -89,13 +89,6 @@ namespace UnityEngine
             gameObject.SendMessage(methodName, options);
         }
 
-        internal override void DestroyNow()
-        {
-            if (destroyed || !gameObject.components.Remove(this)) return;
-            Call("OnDestroy");
-            destroyed = true;
-        }
-
         // Runs the parameterless method of that name, public or not, declared on this type or a base.
         internal bool Call(string methodName)
         {

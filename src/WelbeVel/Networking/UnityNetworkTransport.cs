@@ -153,19 +153,24 @@ namespace WelbeVel.Networking
             Send(Numbers().Where(n => n != Number(self)), isReliable ? reliableChannel : unreliableChannel, packet, packet.Length);
         }
 
-        /// A client reaches everyone through its host.
         private void Send(IEnumerable<byte> numbers, int channel, byte[] packet, int size)
         {
             byte error;
-            foreach (var connection in hostConnection < 0 ? numbers.Select(n => (int)n).ToList() : new List<int> { hostConnection })
+            foreach (var connection in Connections(numbers))
                 NetworkTransport.Send(hostId, connection, channel, packet, size, out error);
+        }
+
+        /// The connections that reach these participants: a client reaches everyone through its host.
+        private List<int> Connections(IEnumerable<byte> numbers)
+        {
+            return hostConnection < 0 ? numbers.Select(n => (int)n).ToList() : new List<int> { hostConnection };
         }
 
         public void LeaveRoom()
         {
             if (hostId < 0) return;
             byte error;
-            foreach (var connection in hostConnection < 0 ? Numbers().Where(n => n != 0).Select(n => (int)n).ToList() : new List<int> { hostConnection })
+            foreach (var connection in Connections(Numbers().Where(n => n != 0)))
                 NetworkTransport.Disconnect(hostId, connection, out error);
             NetworkTransport.RemoveHost(hostId);
             hostId = -1;
