@@ -132,8 +132,9 @@ namespace WelbeVel.Networking
             self = participants.Find(p => p.IsOurself);
             if (hostConnection < 0)
             {
-                foreach (var client in Numbers().Where(n => n != 0))
-                    Send(new[] { client }, reliableChannel, new[] { ParticipantsPacket, client }.Concat(Numbers()).ToArray(), participants.Count + 2);
+                var all = Numbers();
+                foreach (var client in all.Where(n => n != 0))
+                    Send(new[] { client }, reliableChannel, new[] { ParticipantsPacket, client }.Concat(all).ToArray(), all.Count + 2);
             }
             var came = participants.Except(before).Where(p => p != self).Select(p => p.ParticipantId).ToArray();
             var left = before.Except(participants).Select(p => p.ParticipantId).ToArray();
