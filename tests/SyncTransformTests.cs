@@ -37,4 +37,27 @@ public class SyncTransformTests
         Assert.True(worst < 0.3f, "the copy ran " + worst + " m off");
         handler.CleanUp();
     }
+
+    [Fact]
+    public void RemoteCopyHoldsStillUntilDataThenGlidesToIt()
+    {
+        GooglePlayGames.PlayGamesPlatform.Instance.SignOut();
+        var handler = Scenes.Start(NetworkGameHandler.TransportType.GooglePlayServices);
+        handler.Authorize(false, ok => { });
+        handler.CreateQuickGame();
+        var (copy, _) = Scenes.Spawn<SyncTransform>("glide", new NetworkEntity("owner", false), SyncType.PositionAndEuler);
+        Scenes.Run(3);
+        Assert.Equal(Quaternion.identity, copy.transform.rotation);
+        var writer = new NetworkWriter(32);
+        writer.Write((byte)0);
+        writer.Write("glide");
+        writer.Write(new Vector3(1, 0, 0));
+        writer.Write(new Vector3(0, 90, 0));
+        handler.OnRealTimeMessageReceived(false, "owner", new NetworkReader(writer.ToArray()));
+        PlayerLoop.Step();
+        Assert.InRange(copy.transform.position.x, 0.1f, 0.9f);
+        Scenes.Run(3);
+        Assert.Equal(1, copy.transform.position.x, 3);
+        handler.CleanUp();
+    }
 }

@@ -120,6 +120,7 @@ namespace UnityEngine
         public Quaternion rotation = Quaternion.identity;
 
         public Vector3 localPosition { get { return position; } set { position = value; } }
+        public Quaternion localRotation { get { return rotation; } set { rotation = value; } }
 
         public Vector3 localEulerAngles
         {

@@ -98,9 +98,12 @@ namespace WelbeVel.Networking
         /// Event sent by Unity Engine once this class is enabled.
         private void OnEnable()
         {
-            // Subscribes with no matching unsubscribe, so re-enabling adds the handler again; the
-            // repeat only stores the same invitation again.
             NetworkEvents.OnInvitationReceived += NetworkEvents_OnInvitationReceived;
+        }
+
+        private void OnDisable()
+        {
+            NetworkEvents.OnInvitationReceived -= NetworkEvents_OnInvitationReceived;
         }
 
         private void NetworkEvents_OnInvitationReceived (GooglePlayGames.BasicApi.Multiplayer.Invitation inv)

@@ -81,6 +81,9 @@ namespace WelbeVel.Networking
                 _transform = transform;
                 lastPos = _transform.localPosition;
                 lastEuler = _transform.localEulerAngles;
+                // Remote copies hold where they stand until the first packet arrives.
+                targetSyncPosition = lastPos;
+                targetSyncQuaternion = _transform.localRotation;
                 // The Range attribute keeps dataTransferRate at 1 or more, so this never divides
                 // by zero; a rate of 20 gives 0.05 s.
                 sendInterval = (1.0F/dataTransferRate);
@@ -320,6 +323,8 @@ namespace WelbeVel.Networking
             if (interpolateMovement == 0) {
                 _transform.localPosition = targetSyncPosition;
             }
+            // InterpolatePosition moves from here to the new target.
+            lastPos = _transform.localPosition;
         }
 
         /// Read information sent over the network related to rotation.
@@ -356,23 +361,16 @@ namespace WelbeVel.Networking
             
         /// Interpolate all information related to the position of this object.
         private void InterpolatePosition() {
-            // The fraction is curDiff / diffFromLastPos on squared distances; for example 4 / 16
-            // gives t = 0.25. The result can be above 1, and Lerp clamps it.
-            var curDiff = (_transform.position - targetSyncPosition).sqrMagnitude;
-            var diffFromLastPos = (lastPos - targetSyncPosition).sqrMagnitude;
-            var t = 1.0F;
-            if (diffFromLastPos != 0) {
-                t = curDiff/diffFromLastPos;
-            }
-            // On a non-owner, lastPos becomes the previous target and is no longer a sent value.
-            lastPos = targetSyncPosition;
-            _transform.position = Vector3.Lerp(_transform.position, targetSyncPosition, t);
+            // With interpolateMovement 1 the copy reaches the target one send interval after it
+            // arrived; the fraction can be above 1, and Lerp clamps it.
+            var t = (Time.time - lastSyncTime)*interpolateMovement/sendInterval;
+            _transform.localPosition = Vector3.Lerp(lastPos, targetSyncPosition, t);
         }
 
         /// Interpolate all information related to the rotation of this object.
         private void InterpolateRotation() {
             // Rotation jumps straight to the target, whatever interpolateRotation is set to.
-            transform.rotation = targetSyncQuaternion;
+            transform.localRotation = targetSyncQuaternion;
         }
 
         /// Interpolate all information related to the velocity of this object.
