@@ -65,8 +65,7 @@ namespace WelbeVel.Networking
         {
             // Reading the property makes the transport on first access; an unknown transportType
             // throws.
-            var client = multiplayerClient;
-            client.Init(this);
+            multiplayerClient.Init(this);
         }
 
         private ITransport mpc;
