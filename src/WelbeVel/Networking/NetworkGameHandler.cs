@@ -373,9 +373,9 @@ namespace WelbeVel.Networking
             Aborted
         }
 
-        public void Authorize(bool silent, Action<bool> mAuthCallback) 
+        public void Authorize(bool silent, Action<bool> callback) 
         {
-	        multiplayerClient.Authorize(silent,mAuthCallback);
+	        multiplayerClient.Authorize(silent,callback);
         }
 
         /// <summary>
