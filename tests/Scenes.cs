@@ -65,6 +65,12 @@ public static class Scenes
         return handler;
     }
 
+    public static NetworkGameHandler SignedOut()
+    {
+        GooglePlayGames.PlayGamesPlatform.Instance.SignOut();
+        return Start(NetworkGameHandler.TransportType.GooglePlayServices);
+    }
+
     /// A UNet match between this scene's handler, hosting, and a peer.
     public static (NetworkGameHandler, Peer) Match()
     {

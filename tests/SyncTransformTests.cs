@@ -8,8 +8,7 @@ public class SyncTransformTests
     [Fact]
     public void RigidbodyCopyFollowsItsOwnerFarFromTheOrigin()
     {
-        GooglePlayGames.PlayGamesPlatform.Instance.SignOut();
-        var handler = Scenes.Start(NetworkGameHandler.TransportType.GooglePlayServices);
+        var handler = Scenes.SignedOut();
         handler.Authorize(false, ok => { });
         handler.CreateQuickGame();
         var (copy, _) = Scenes.Spawn<SyncTransform>("far", new NetworkEntity("owner", false), SyncType.Rigidbody3D);
@@ -41,8 +40,7 @@ public class SyncTransformTests
     [Fact]
     public void RemoteCopyHoldsStillUntilDataThenGlidesToIt()
     {
-        GooglePlayGames.PlayGamesPlatform.Instance.SignOut();
-        var handler = Scenes.Start(NetworkGameHandler.TransportType.GooglePlayServices);
+        var handler = Scenes.SignedOut();
         handler.Authorize(false, ok => { });
         handler.CreateQuickGame();
         var (copy, _) = Scenes.Spawn<SyncTransform>("glide", new NetworkEntity("owner", false), SyncType.PositionAndEuler);

@@ -8,16 +8,10 @@ using State = WelbeVel.Networking.NetworkGameHandler.GameState;
 
 public class TransportTests
 {
-    private static NetworkGameHandler SignedOut()
-    {
-        PlayGamesPlatform.Instance.SignOut();
-        return Scenes.Start(NetworkGameHandler.TransportType.GooglePlayServices);
-    }
-
     [Fact]
     public void ExamplePlaysAMatchAfterClickingPlay()
     {
-        SignedOut();
+        Scenes.SignedOut();
         PlayerLoop.Clear();
         var output = Scenes.Console();
         Assert.Equal(0, Program.Main(new[] { "GooglePlayServices", "0.5" }));
@@ -28,7 +22,7 @@ public class TransportTests
     [Fact]
     public void SignInFailsSilentlyUntilPlayIsClicked()
     {
-        var handler = SignedOut();
+        var handler = Scenes.SignedOut();
         int failed = 0, succeeded = 0;
         NetworkEvents.Event onFailed = () => failed++, onSuccess = () => succeeded++;
         NetworkEvents.OnLoginFailed += onFailed;
@@ -49,7 +43,7 @@ public class TransportTests
     [Fact]
     public void QuickMatchNeedsSignInAndStartsWithTheLocalPlayer()
     {
-        var handler = SignedOut();
+        var handler = Scenes.SignedOut();
         handler.CreateQuickGame();
         Assert.Equal(State.SetupFailed, handler.gameState);
         handler.Authorize(false, ok => { });
@@ -69,7 +63,7 @@ public class TransportTests
     [Fact]
     public void InvitationsAreAcceptedOnceHandedIn()
     {
-        var handler = SignedOut();
+        var handler = Scenes.SignedOut();
         handler.Authorize(false, ok => { });
         var output = Scenes.Console();
         handler.AcceptInvitation();
